@@ -62,6 +62,26 @@ public sealed class PluginTests
 	private static void Disconnect() => new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>().SetInstanceValuesBackToDefault();
 	private static void NoOp() { }
 
+	private static RoundManager LargeLobbyRound(out DungeonGenerator generator, out float original)
+	{
+		Set("LargeLobby", "Enabled", true);
+		var round = Host.NewRound(8);
+		generator = round.dungeonGenerator.Generator;
+		original = generator.MaxAsyncFrameMilliseconds;
+		return round;
+	}
+
+	/// <summary>A frame callback that runs the action once, when the first interior surface has data.</summary>
+	private static Func<bool> OnFirstSurfaceData(RoundManager round, Action<NavMeshData> action)
+	{
+		bool done = false;
+		return () =>
+		{
+			if (!done && round.fullBakeSurfaces[0].navMeshData) { done = true; action(round.fullBakeSurfaces[0].navMeshData); }
+			return false;
+		};
+	}
+
 	[Fact]
 	public void T01_LoadBindsTheSettingsAndPatchesTheLoading()
 	{
@@ -93,10 +113,8 @@ public sealed class PluginTests
 	[Fact]
 	public void T03_LargeLobbyBudgetIsRaisedOnlyWhileSixOrMorePlayersGenerate()
 	{
-		Set("LargeLobby", "Enabled", true);
-		var round = Host.NewRound(8);
-		var generator = round.dungeonGenerator.Generator;
-		float original = generator.MaxAsyncFrameMilliseconds, during = 0;
+		var round = LargeLobbyRound(out var generator, out float original);
+		float during = 0;
 		string log = Capture(() => { round.GenerateNewFloor(); during = generator.MaxAsyncFrameMilliseconds; Host.RunUntilLoaded(round); });
 		Assert.Equal((4f, original), (during, generator.MaxAsyncFrameMilliseconds));
 		Assert.Contains("Loadstone: 8 players, native dungeon budget 4 ms/frame.", log);
@@ -110,10 +128,7 @@ public sealed class PluginTests
 	[Fact]
 	public void T04_ThrowingGenerateNewFloorPutsTheBudgetBackAndClosesTheWindow()
 	{
-		Set("LargeLobby", "Enabled", true);
-		var round = Host.NewRound(8);
-		var generator = round.dungeonGenerator.Generator;
-		float original = generator.MaxAsyncFrameMilliseconds;
+		var round = LargeLobbyRound(out var generator, out float original);
 		generator.OnGenerationStatusChanged += (_, _) => throw new InvalidOperationException("generation failed");
 		string log = Capture(() => Assert.Throws<InvalidOperationException>(round.GenerateNewFloor));
 		Assert.Contains("native dungeon budget 4 ms/frame", log);
@@ -180,16 +195,12 @@ public sealed class PluginTests
 	{
 		var round = Host.NewRound(8);
 		var surface = round.fullBakeSurfaces[0];
-		NavMeshData partial = null;
 		bool clearedAway = false;
-		string log = Play(round, () =>
+		string log = Play(round, OnFirstSurfaceData(round, partial =>
 		{
-			if (partial != null || !surface.navMeshData) return false;
-			partial = surface.navMeshData;
 			round.dungeonGenerator.Generator.Clear(false);
 			clearedAway = surface.navMeshData == null && !partial;
-			return false;
-		});
+		}));
 		Assert.True(clearedAway);
 		Assert.DoesNotContain("navmesh ready", log);
 		Assert.True(surface.navMeshData && surface.navMeshDataInstance.valid);
@@ -198,20 +209,16 @@ public sealed class PluginTests
 	[Fact]
 	public void T09_DisconnectCancelsPreparationPutsTheBudgetBackAndSummarizes()
 	{
-		Set("LargeLobby", "Enabled", true);
-		var round = Host.NewRound(8);
-		var generator = round.dungeonGenerator.Generator;
-		float original = generator.MaxAsyncFrameMilliseconds, afterDisconnect = 0;
+		var round = LargeLobbyRound(out var generator, out float original);
+		float afterDisconnect = 0;
 		NavMeshData partial = null;
 		string disconnect = null;
-		string log = Play(round, () =>
+		string log = Play(round, OnFirstSurfaceData(round, data =>
 		{
-			if (partial != null || !round.fullBakeSurfaces[0].navMeshData) return false;
-			partial = round.fullBakeSurfaces[0].navMeshData;
+			partial = data;
 			disconnect = Capture(Disconnect);
 			afterDisconnect = generator.MaxAsyncFrameMilliseconds;
-			return false;
-		});
+		}));
 		Assert.Equal(original, afterDisconnect);
 		Assert.False(partial);
 		Assert.Contains("Local loading window", disconnect);
@@ -224,13 +231,7 @@ public sealed class PluginTests
 	{
 		var round = Host.NewRound(8);
 		NavMeshData partial = null;
-		string log = Play(round, () =>
-		{
-			if (partial != null || !round.fullBakeSurfaces[0].navMeshData) return false;
-			partial = round.fullBakeSurfaces[0].navMeshData;
-			UnityEngine.Object.Destroy(round.fullBakeSurfaces[1]);
-			return false;
-		});
+		string log = Play(round, OnFirstSurfaceData(round, data => { partial = data; UnityEngine.Object.Destroy(round.fullBakeSurfaces[1]); }));
 		Assert.Contains("Loadstone async preparation failed; normal completion will rebuild synchronously", log);
 		Assert.False(partial);
 		Assert.True(round.fullBakeSurfaces[0].navMeshData && round.fullBakeSurfaces[0].navMeshDataInstance.valid);
@@ -240,10 +241,7 @@ public sealed class PluginTests
 	[Fact]
 	public void T11_UnloadPutsTheBudgetBackSummarizesAndRemovesEveryPatch()
 	{
-		Set("LargeLobby", "Enabled", true);
-		var round = Host.NewRound(8);
-		var generator = round.dungeonGenerator.Generator;
-		float original = generator.MaxAsyncFrameMilliseconds;
+		var round = LargeLobbyRound(out var generator, out float original);
 		string log = Capture(() => { round.GenerateNewFloor(); UnityEngine.Object.Destroy(Plugin); });
 		Assert.Equal(original, generator.MaxAsyncFrameMilliseconds);
 		Assert.Contains("Local loading window", log);
