@@ -22,9 +22,9 @@ public static class Host
 		return round;
 	}
 
-	/// <summary>Runs frames until the load's last stage has run, or stop says so.</summary>
-	public static void RunUntilLoaded(RoundManager round, Func<bool> stop = null)
+	/// <summary>Runs frames until the load's last stage has run, calling beforeFrame before each.</summary>
+	public static void RunUntilLoaded(RoundManager round, Action beforeFrame = null)
 	{
-		for (int frame = 0; frame < 10000 && !round.levelLoaded && !(stop?.Invoke() ?? false); frame++) EngineLoop.RunFrame();
+		for (int frame = 0; frame < 10000 && !round.levelLoaded; frame++) { beforeFrame?.Invoke(); EngineLoop.RunFrame(); }
 	}
 }

@@ -21,7 +21,6 @@ Host.RunUntilLoaded(round, () =>
 	for (int i = 0; i < seen.Length; i++)
 		if (seen[i] != round.fullBakeSurfaces[i].navMeshData)
 			Console.WriteLine($"Example: frame {Time.frameCount}, generation {generator.Status}: {round.fullBakeSurfaces[i].name} has navmesh data {seen[i] = round.fullBakeSurfaces[i].navMeshData}.");
-	return false;
 });
 Console.WriteLine($"Example: MaxAsyncFrameMilliseconds {generator.MaxAsyncFrameMilliseconds} after generation; level loaded: {round.levelLoaded}.");
 foreach (var surface in round.fullBakeSurfaces) Console.WriteLine($"Example: {surface.name}: navmesh data {surface.navMeshData}, registered {surface.navMeshDataInstance.valid}.");

@@ -57,7 +57,7 @@ public sealed class PluginTests
 		return Output.ToString()[mark..];
 	}
 
-	private static string Play(RoundManager round, Func<bool> eachFrame = null) => Capture(() => { round.GenerateNewFloor(); Host.RunUntilLoaded(round, eachFrame); });
+	private static string Play(RoundManager round, Action beforeFrame = null) => Capture(() => { round.GenerateNewFloor(); Host.RunUntilLoaded(round, beforeFrame); });
 	private static void Set<T>(string section, string key, T value) => Plugin.Config.Bind(section, key, value, "").Value = value;
 	private static void Disconnect() => new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>().SetInstanceValuesBackToDefault();
 	private static void NoOp() { }
@@ -72,14 +72,10 @@ public sealed class PluginTests
 	}
 
 	/// <summary>A frame callback that runs the action once, when the first interior surface has data.</summary>
-	private static Func<bool> OnFirstSurfaceData(RoundManager round, Action<NavMeshData> action)
+	private static Action OnFirstSurfaceData(RoundManager round, Action<NavMeshData> action)
 	{
 		bool done = false;
-		return () =>
-		{
-			if (!done && round.fullBakeSurfaces[0].navMeshData) { done = true; action(round.fullBakeSurfaces[0].navMeshData); }
-			return false;
-		};
+		return () => { if (!done && round.fullBakeSurfaces[0].navMeshData) { done = true; action(round.fullBakeSurfaces[0].navMeshData); } };
 	}
 
 	[Fact]
@@ -142,7 +138,7 @@ public sealed class PluginTests
 	{
 		bool slept = false;
 		// One frame of 210 ms during the load: Update samples it as a stall.
-		string log = Play(Host.NewRound(3), () => { if (!slept) { Thread.Sleep(210); slept = true; } return false; });
+		string log = Play(Host.NewRound(3), () => { if (!slept) { Thread.Sleep(210); slept = true; } });
 		foreach (var stage in Stages) Assert.Matches($"Loadstone stage RoundManager.{stage}: [0-9.]+ ms inclusive; exception=False", log);
 		Assert.DoesNotContain("Unity.AI.Navigation", log);
 		Assert.Single(Regex.Matches(log, "Local loading window: [0-9.]+ ms; frames >=200 ms: 1; worst sampled frame"));
@@ -157,11 +153,7 @@ public sealed class PluginTests
 		{
 			var round = Host.NewRound(players);
 			bool dataBeforeCompletion = false;
-			string log = Play(round, () =>
-			{
-				dataBeforeCompletion |= round.fullBakeSurfaces[0].navMeshData && round.dungeonGenerator.Generator.Status != GenerationStatus.Complete;
-				return false;
-			});
+			string log = Play(round, () => dataBeforeCompletion |= round.fullBakeSurfaces[0].navMeshData && round.dungeonGenerator.Generator.Status != GenerationStatus.Complete);
 			Assert.Equal(players == 8, dataBeforeCompletion);
 			Assert.Equal(players == 8, log.Contains("Loadstone async interior navmesh ready: 2 surfaces"));
 			// FinishGeneratingLevel keeps the prepared data: the native bake runs only without preparation.
