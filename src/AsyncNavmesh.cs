@@ -266,15 +266,15 @@ internal static class AsyncNavmesh
 		var returnTrue = generator.DefineLabel();
 		// Reuses the iterator's own "return local 0" tail; local 0 was checked to be bool above,
 		// and storing 1 makes MoveNext report another element.
-		Labels(code[returnIndex - 1]).Add(returnTrue);
+		code[returnIndex - 1].labels.Add(returnTrue);
 		var resume = generator.DefineLabel(); var @continue = generator.DefineLabel();
 		var firstInstance = new CodeInstruction(OpCodes.Ldloc_2);
 		var resumeInstance = new CodeInstruction(OpCodes.Ldarg_0);
 		// Labels that jumped to the completion call now land on the inserted check, so every path
 		// passes through ShouldPrepare first.
-		foreach (var label in Labels(anchor)) Labels(firstInstance).Add(label);
-		Labels(anchor).Clear(); Labels(anchor).Add(@continue);
-		Labels(resumeInstance).Add(resume);
+		foreach (var label in anchor.labels) firstInstance.labels.Add(label);
+		anchor.labels.Clear(); anchor.labels.Add(@continue);
+		resumeInstance.labels.Add(resume);
 		code.InsertRange(instanceIndex,
 		[
 			firstInstance, new(OpCodes.Call, Hook(nameof(ShouldPrepare))), new(OpCodes.Brfalse, @continue),
@@ -293,8 +293,6 @@ internal static class AsyncNavmesh
 				instruction.opcode = longBranches[instruction.opcode.Name[..^2]];
 		return code;
 	}
-
-	private static IList Labels(CodeInstruction instruction) => (IList)typeof(CodeInstruction).GetField("labels").GetValue(instruction);
 }
 
 internal static class CoroutineGuard
