@@ -75,7 +75,7 @@ internal static class AsyncNavmesh
 	internal static void BeginRound(object instance) { Cancel(); round = instance; }
 
 	private static bool HasForeignPatch(MethodBase method)
-	{ var info = Harmony.GetPatchInfo(method); return info != null && info.Owners.Any(owner => owner != HarmonyId && owner != "com.renlaria.loadstone"); }
+	{ var info = Harmony.GetPatchInfo(method); return info != null && info.Owners.Any(owner => owner != HarmonyId && owner != LoadstonePlugin.Guid); }
 
 	internal static bool ShouldPrepare(object generator)
 	{
