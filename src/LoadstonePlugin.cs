@@ -91,8 +91,8 @@ internal sealed class LoadingDiagnostics {
         return string.Format("Local loading window: {0:F1} ms; frames >=200 ms: {1}; worst sampled frame: {2:F1} ms. Includes waits, not just CPU work.", elapsed, Stalls, WorstFrameMilliseconds);
     }
     /// <summary>
-    /// Converts raw timestamp ticks to milliseconds. Example: 30,000 ticks at a frequency of
-    /// 10,000,000 gives 3.0 ms.
+    /// Milliseconds elapsed since a Stopwatch timestamp. Example: 30,000 ticks later at a frequency
+    /// of 10,000,000 gives 3.0 ms.
     /// </summary>
     internal static double ElapsedMilliseconds(long timestamp) { return (Stopwatch.GetTimestamp() - timestamp) * 1000.0 / Stopwatch.Frequency; }
 }
